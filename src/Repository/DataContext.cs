@@ -2,6 +2,7 @@ using Dapper;
 using WelvaNix.Model;
 using System.Data.SqlClient;
 using System.Linq;
+using System.Configuration;
 
 
 namespace WelvaNix.Repository
@@ -12,7 +13,7 @@ namespace WelvaNix.Repository
 
         public DataContext()
         {
-            Connection = "Password=<db-password>;Persist Security Info=True;User ID=Admin_Valtetix_Assessment; Initial Catalog=Valtetix_Assessment;Data Source=203.0.113.10";
+            Connection = ConfigurationManager.ConnectionStrings["Valtetix_Assessment"].ConnectionString;
         }
         
         public WebUsers validateUser(string user, string pass)
