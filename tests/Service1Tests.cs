@@ -59,6 +59,7 @@ namespace WelvaNix.Tests
                 Assert.Equal(1, connection.ExecuteScalar<int>("Select count(*) from Keys where customer_name = @customer and license_key = @key and start_date = @start and end_date = @end", new { customer, key = response.Data, start = today.AddDays(-1), end = today.AddDays(365) }));
             }
             Assert.Equal("401", service.addNewKey(token, customer).Status_Code);
+            Assert.Equal("401", service.addNewKey("", customer).Status_Code);
         }
 
         [Fact]

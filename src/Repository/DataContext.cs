@@ -92,7 +92,7 @@ namespace WelvaNix.Repository
                 dbConnection.Open();
                 var param = new
                 {
-                    Security_Stamp = "",
+                    Security_Stamp = (string)null,
                     UserName = UserName
                 };
                 dbConnection.Execute("Update WebUsers set Security_Stamp = @Security_Stamp where UserName = @UserName", param);
