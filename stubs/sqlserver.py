@@ -97,7 +97,7 @@ class Handler(socketserver.StreamRequestHandler):
     def handle(self):
         db = sqlite3.connect(DB, isolation_level=None)
         while True:
-            kind, data = None, b''
+            data = b''
             while True:
                 head = self.rfile.read(8)
                 if len(head) < 8:
