@@ -2,6 +2,7 @@ using WelvaNix.Model;
 using WelvaNix.Repository;
 using System;
 using System.Linq;
+using System.Security.Cryptography;
 using System.ServiceModel;
 using System.ServiceModel.Web;
 using System.Text;
@@ -31,13 +32,20 @@ namespace WelvaNix
             return shortString;
         }
 
+        // Salted PBKDF2, stored as "salt:hash"; with no stored password a new salt is made
+        public static string hashPassword(string Password, string storedPassword)
+        {
+            var pbkdf2 = storedPassword == null ? new Rfc2898DeriveBytes(Password, 16, 100000, HashAlgorithmName.SHA256) : new Rfc2898DeriveBytes(Password, Convert.FromBase64String(storedPassword.Split(':')[0]), 100000, HashAlgorithmName.SHA256);
+            return Convert.ToBase64String(pbkdf2.Salt) + ":" + Convert.ToBase64String(pbkdf2.GetBytes(32));
+        }
+
         public AddKeyResposnse getToken(string Username, string Password)
         {
             AddKeyResposnse responseKey = new AddKeyResposnse();
-            if (Username != "" && Password != "")
+            if (!string.IsNullOrEmpty(Username) && !string.IsNullOrEmpty(Password))
             {
                 dataContext = new DataContext();
-                string hashPass = Password.GetHashCode().ToString();
+                string hashPass = hashPassword(Password, dataContext.getPassword(Username.ToLower()));
                 var result = dataContext.validateUser(Username.ToLower(), hashPass);
 
                 if (result != null)

@@ -20,7 +20,7 @@ namespace WelvaNix.Tests
             string userName = "user" + Guid.NewGuid().ToString("N");
             using (var connection = database())
             {
-                connection.Execute("Insert into WebUsers(UserName, Password) Values(@UserName, @Password)", new { UserName = userName, Password = "secret".GetHashCode().ToString() });
+                connection.Execute("Insert into WebUsers(UserName, Password) Values(@UserName, @Password)", new { UserName = userName, Password = Service1.hashPassword("secret", null) });
             }
             return userName;
         }

@@ -33,6 +33,14 @@ namespace WelvaNix.Repository
             return model;
         }
 
+        public string getPassword(string user)
+        {
+            using (var dbConnection = new SqlConnection(Connection))
+            {
+                return dbConnection.Query<string>("Select Password from WebUsers where UserName=@UserName", new { UserName = user }).FirstOrDefault();
+            }
+        }
+
         public WebUsers validateToken(string token)
         {
             var model = new WebUsers();

@@ -1,6 +1,6 @@
 CREATE TABLE WebUsers (
     UserName nvarchar(50) PRIMARY KEY,
-    Password nvarchar(50),
+    Password nvarchar(100),
     Security_Stamp nvarchar(100)
 );
 
