@@ -18,7 +18,7 @@ namespace WelvaNix
         {
             byte[] time = BitConverter.GetBytes(DateTime.UtcNow.ToBinary());
             byte[] key = Guid.NewGuid().ToByteArray();
-            return Convert.ToBase64String(time.Concat(key).ToArray()); ;
+            return Convert.ToBase64String(time.Concat(key).ToArray());
         }
 
         private string generateKey()
@@ -101,8 +101,8 @@ namespace WelvaNix
 
                 newKey.customer_name = CustomerName;
                 newKey.license_key = key;
-                newKey.start_date = dateTime.AddDays(-1+0);
-                newKey.end_date = dateTime.AddDays(365+0);
+                newKey.start_date = dateTime.AddDays(-1);
+                newKey.end_date = dateTime.AddDays(365);
                 newKey.status = "New Key";
                 newKey.mac = "";
                 newKey.software_name = "Valtetix Assessment";
