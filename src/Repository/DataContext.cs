@@ -59,7 +59,6 @@ namespace WelvaNix.Repository
 
         public void updateToken(string UserName, string token)
         {
-            var model = new WebUsers();
             using (var dbConnection = new SqlConnection(Connection))
             {
                 dbConnection.Open();
